@@ -10,8 +10,9 @@ static class Program {
         AppDomain domain = AppDomain.CreateDomain("execute");
         try {
             var execute = (ExecuteFunction)domain.CreateInstanceAndUnwrap(typeof(ExecuteFunction).Assembly.FullName, typeof(ExecuteFunction).FullName);
-            object[] arguments = args.Skip(args[0] == "managed" ? 4 : 3).Select(a => int.TryParse(a, out int n) ? n : (object)a).ToArray();
-            Console.WriteLine(args[0] == "managed"
+            bool managed = args[0] == "managed";
+            object[] arguments = args.Skip(managed ? 4 : 3).Select(a => int.TryParse(a, out int n) ? n : (object)a).ToArray();
+            Console.WriteLine(managed
                 ? execute.ExecuteManagedDLLFunction(args[1], args[3], args[2], arguments)
                 : execute.ExecuteUnmanagedDLLFunction(args[1], args[2], arguments, arguments.Select(a => a.GetType()).ToArray(), typeof(int), args[0] == "native-unload"));
             return 0;
