@@ -30,7 +30,8 @@ namespace AutoMate.Plugins.Advanced.Execute {
             try {
                 DllFile = dllPath;
                 // Assembly.LoadFile does not probe the library's folder for dependencies, so this
-                // handler supplies them.
+                // handler supplies them. It is removed first so that repeated calls keep only one.
+                AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
                 AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
                 Assembly customDLL = Assembly.LoadFile(dllPath);
                 Type objType = customDLL.GetType(typeName);
