@@ -60,14 +60,14 @@ namespace AutoMate.Plugins.Advanced.Execute {
 
         public object ExecuteUnmanagedDLLFunction(string filename, string methodname, object[] arg, Type[] types, Type returnType, bool unloadDLL) {
             var defaultAppDomain = AppDomain.CurrentDomain;
-            var dynamicAssemblies = new AssemblyName();
+            var assemblyName = new AssemblyName();
             MethodBuilder pInvokeMethod = null;
             ModuleBuilder dynamicModule = null;
             AssemblyBuilder assemblyBuilder = null;
-            dynamicAssemblies.Name = "TempAssembly";
+            assemblyName.Name = "TempAssembly";
 
             // Run access keeps the stub assembly in memory only; nothing is written to disk.
-            assemblyBuilder = defaultAppDomain.DefineDynamicAssembly(dynamicAssemblies, AssemblyBuilderAccess.Run);
+            assemblyBuilder = defaultAppDomain.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
             dynamicModule = assemblyBuilder.DefineDynamicModule("TempModule");
             pInvokeMethod = dynamicModule.DefinePInvokeMethod(methodname, filename,
                 methodname,
