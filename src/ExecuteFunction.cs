@@ -59,7 +59,6 @@ namespace AutoMate.Plugins.Advanced.Execute {
         }
 
         public object ExecuteUnmanagedDLLFunction(string filename, string methodname, object[] arg, Type[] types, Type returnType, bool unloadDLL) {
-            var defaultAppDomain = AppDomain.CurrentDomain;
             var assemblyName = new AssemblyName();
             MethodBuilder pInvokeMethod = null;
             ModuleBuilder dynamicModule = null;
@@ -67,7 +66,7 @@ namespace AutoMate.Plugins.Advanced.Execute {
             assemblyName.Name = "TempAssembly";
 
             // Run access keeps the stub assembly in memory only; nothing is written to disk.
-            assemblyBuilder = defaultAppDomain.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
+            assemblyBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
             dynamicModule = assemblyBuilder.DefineDynamicModule("TempModule");
             pInvokeMethod = dynamicModule.DefinePInvokeMethod(methodname, filename,
                 methodname,
