@@ -110,11 +110,11 @@ namespace AutoMate.Plugins.Advanced.Execute {
                 string folderPath = Path.GetDirectoryName(DllFile);
 
                 string[] assemblyParts = args.Name.Split(',');
-                string folderName = string.Empty;
+                string assemblyPath = string.Empty;
                 if (assemblyParts != null && assemblyParts.Length > 0)
-                    folderName = $"{folderPath}{Path.DirectorySeparatorChar}{assemblyParts[0]}.dll";
-                if (File.Exists(folderName)) {
-                    return Assembly.LoadFile(folderName);
+                    assemblyPath = $"{folderPath}{Path.DirectorySeparatorChar}{assemblyParts[0]}.dll";
+                if (File.Exists(assemblyPath)) {
+                    return Assembly.LoadFile(assemblyPath);
                 }
             }
             return null;
